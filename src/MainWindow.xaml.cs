@@ -381,6 +381,7 @@ namespace AppFollower
 
             // Byte size of the native placement structure.
             len = Marshal.SizeOf(wp);
+            wp.length = len;
             this.Height = System.Convert.ToDouble(SkinSettingsAccess.GetResource("IntAppHeightMin"));
             this.Width = System.Convert.ToDouble(SkinSettingsAccess.GetResource("IntAppWidthMin"));
 
@@ -933,6 +934,7 @@ namespace AppFollower
                 FlowLog.Log("Flow.FormMain.HasSkypeExited", Severity.Error, ex);
             }
 
+            Monitor.Exit(callbackLock);
             // wait for some retries before quitting
             skypeRetry++;
             // Closing needs eleven misses in a row. At the 300 ms interval, that is about 3.3
@@ -1635,10 +1637,12 @@ namespace AppFollower
 
         private void IbnrOn_Click(object sender, RoutedEventArgs e)
         {
+            SetIbnrMode(IbnrValues.AlwaysOn, true);
         }
 
         private void IbnrOff_Click(object sender, RoutedEventArgs e)
         {
+            SetIbnrMode(IbnrValues.AlwaysOff, true);
         }
 
         /// <summary>
