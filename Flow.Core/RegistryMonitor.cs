@@ -60,35 +60,48 @@ namespace Flow.Core
 
         void Watch(ManualResetEvent stop, T last)
         {
+            RegistryKey key = null;
+            bool armed = false;
             using (stop)
             using (var changed = new AutoResetEvent(false))
+            using (var root = RegistryKey.OpenBaseKey(_registryHive, RegistryView.Default))
             {
-                while (Wait(stop, changed) != 0)
+                try
                 {
-                    T now = ReadValue();
-                    if (Equals(now, last))
-                        continue;
-                    last = now;
-                    // A Stop that came while the value was read wins, so the stopping caller's own
-                    // write is not reported back to it.
-                    if (!stop.WaitOne(0))
-                        RegistryKeyChangedEvent?.Invoke(this, new RegistryValueEventArgs { valueAfter = now });
+                    while (Wait(stop, changed, root, ref key, ref armed) != 0)
+                    {
+                        T now = ReadValue();
+                        if (Equals(now, last))
+                            continue;
+                        last = now;
+                        // A Stop that came while the value was read wins, so the stopping caller's own
+                        // write is not reported back to it.
+                        if (!stop.WaitOne(0))
+                            RegistryKeyChangedEvent?.Invoke(this, new RegistryValueEventArgs { valueAfter = now });
+                    }
+                }
+                finally
+                {
+                    key?.Dispose();
                 }
             }
         }
 
         /// <summary>
-        /// Index 0 when stopped, otherwise the value may have changed.
+        /// Index 0 when stopped, otherwise the value may have changed. The key stays open for the
+        /// thread's life (closing it would signal the notification) and the notification is armed
+        /// again only after it has fired.
         /// </summary>
-        int Wait(ManualResetEvent stop, AutoResetEvent changed)
+        int Wait(ManualResetEvent stop, AutoResetEvent changed, RegistryKey root, ref RegistryKey key, ref bool armed)
         {
-            using (var root = RegistryKey.OpenBaseKey(_registryHive, RegistryView.Default))
-            using (var key = Environment.OSVersion.Platform == PlatformID.Win32NT ? root.OpenSubKey(_registryKey) : null)
-            {
-                if (key != null)
-                    WinSDKHelpers.NativeMethods.RegNotifyChangeKeyValue(key.Handle, false, RegNotifyChangeLastSet, changed.SafeWaitHandle, true);
-                return WaitHandle.WaitAny(new WaitHandle[] { stop, changed }, PollInterval);
-            }
+            if (key == null && Environment.OSVersion.Platform == PlatformID.Win32NT)
+                key = root.OpenSubKey(_registryKey);
+            if (key != null && !armed)
+                armed = WinSDKHelpers.NativeMethods.RegNotifyChangeKeyValue(key.Handle, false, RegNotifyChangeLastSet, changed.SafeWaitHandle, true) == 0;
+            int index = WaitHandle.WaitAny(new WaitHandle[] { stop, changed }, PollInterval);
+            if (index == 1)
+                armed = false;
+            return index;
         }
 
         T ReadValue()
