@@ -13,6 +13,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
+using System.Management;
 using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
@@ -259,10 +260,10 @@ namespace AppFollower
         /// <summary>
         /// Given to the skin as SkinClass.SetIbnrMode and also called by the one-click toggles. The
         /// cached mode always changes. The registry and button change only while updateOk is true
-        /// and the monitor exists. AlwaysOff is stored as ThisCallOff, and AlwaysOn as ThisCallOn
-        /// combined with AlwaysOn. Any other mode leaves ibnrValue at -1, and -1 ORed with the
-        /// override bit is still -1. `click` is copied into bypassReset so that a menu closing
-        /// afterwards does not restore the old value.
+        /// and the monitor exists. AlwaysOff and ThisCallOff are stored as ThisCallOff, and AlwaysOn
+        /// (ThisCallOn combined with AlwaysOn) as itself. Any other mode leaves ibnrValue at -1,
+        /// and -1 ORed with the override bit is still -1. `click` is copied into bypassReset so
+        /// that a menu closing afterwards does not restore the old value.
         /// </summary>
         public void SetIbnrMode(IbnrValues newMode, bool click)
         {
@@ -274,6 +275,7 @@ namespace AppFollower
                 switch (newMode)
                 {
                     case IbnrValues.AlwaysOff:
+                    case IbnrValues.ThisCallOff:
                         ibnrValue = (int)IbnrValues.ThisCallOff;
                         break;
                     case IbnrValues.AlwaysOn:
@@ -417,14 +419,16 @@ namespace AppFollower
                 else
                 {
                     // i != 40 means at least one wait happened, so the handle appeared late. In
-                    // that case, a second running AppFollower process ends this one. Otherwise
-                    // FollowWindow runs from an ApplicationIdle dispatcher item after a further
-                    // one-second pause on the UI thread. A handle that was present at once goes
-                    // straight to FollowWindow.
+                    // that case, a second running AppFollower process started with the same
+                    // /AppName (in any case) ends this one; followers of other applications run
+                    // beside it. Otherwise FollowWindow runs from an ApplicationIdle dispatcher
+                    // item after a further one-second pause on the UI thread. A handle that was
+                    // present at once goes straight to FollowWindow.
                     if (i != 40)
                     {
-                        Process[] processes = Process.GetProcessesByName("AppFollower");
-                        if (processes.Length > 1)
+                        var followers = new ManagementObjectSearcher("SELECT CommandLine FROM Win32_Process WHERE Name = 'AppFollower.exe'").Get();
+                        if (followers.Cast<ManagementObject>().Count(p => Convert.ToString(p["CommandLine"]).Split(' ', '"')
+                            .Contains("/AppName:" + Settings.AppName, StringComparer.OrdinalIgnoreCase)) > 1)
                         {
                             FlowLog.Log("Flow.FormMain.Form1_Load", Severity.Error, "Duplicate follower: " + Settings.AppName);
                             CloseFollowerApp(false);
@@ -860,8 +864,9 @@ namespace AppFollower
         /// <summary>
         /// Exit check on a pool thread every 300 ms. It first handles leaving presentation mode:
         /// once pquns no longer reports presentation mode and fullScreenBusy is set, the flag is
-        /// cleared and rect.Top is nudged by one. The nudge makes SetFollowerPosition see a change
-        /// and place the overlay again. While presentation mode holds, the tick does nothing else.
+        /// cleared and rect.Top is nudged by one. The nudge makes SetFollowerPosition, queued to the
+        /// UI thread, see a change and place the overlay again. While presentation mode holds, the
+        /// tick does nothing else.
         /// </summary>
         void HasSkypeExited(object source, ElapsedEventArgs e)
         {
@@ -870,7 +875,10 @@ namespace AppFollower
             {
                 fullScreenBusy = false;
                 rect.Top += 1;
-                SetFollowerPosition();
+                Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
+                {
+                    SetFollowerPosition();
+                }));
             }
 
             // if fullscreen, both window contexts will terminate, hence wait filling
@@ -1192,6 +1200,7 @@ namespace AppFollower
                 if (((RegistryMonitor<int>)sender)._registryValueName == "ModeStatus")
                 {
                     LogSmartAudioEvent("ModeStatus", newValue);
+                    outputMode = newValue & ~GlobalDefinitions.OutputOvrdBit;
                     if (!menuStyleGui)
                         modeControl.SetControlMode();
                 }
@@ -1204,6 +1213,7 @@ namespace AppFollower
                         // Buttons receive the value with the override bit set, while the cached
                         // fields hold it without the bit.
                         buttonSsp.Ssp = newValue | GlobalDefinitions.OutputOvrdBit;
+                        sspMode = newValue & ~GlobalDefinitions.OutputOvrdBit;
                         if (!menuStyleGui)
                             sspControl.SetControlSsp();
                     }
@@ -1212,8 +1222,7 @@ namespace AppFollower
                 {
                     LogSmartAudioEvent("IbnrStatus", newValue);
                     buttonIbnr.Ibnr = newValue | GlobalDefinitions.OutputOvrdBit;
-                    // ibnrMode takes the new value here, while ModeStatus and SspStatus changes
-                    // leave outputMode and sspMode unchanged.
+                    // ibnrMode takes the new value here, as outputMode and sspMode do above.
                     ibnrMode = newValue;
 
                     ibnrControl.SetControlIbnr();
@@ -1293,9 +1302,9 @@ namespace AppFollower
             ContextMenu context = FindResource(menuName) as ContextMenu;
             context.PlacementTarget = button;
 
-            // With the one-click setting, the whole menu is collapsed, so it opens without being
-            // shown.
-            if (SkinSettingsAccess.GetResource("SettingIbnrOneClick") == "YES")
+            // With the one-click setting, the noise-reduction menu is collapsed, so it opens
+            // without being shown.
+            if ((button as OverlayButton).ButtonType == 0 && SkinSettingsAccess.GetResource("SettingIbnrOneClick") == "YES")
                 context.Visibility = Visibility.Collapsed;
 
             // remove dir-1 & dir-2 items in noise models
@@ -1624,10 +1633,10 @@ namespace AppFollower
                     buttonSsp.Ssp = -1;
                 }
                 allowExpand = false;
+                NativeMethods.GetWindowPlacement(Settings.AppHandle, ref wp);
                 Settings.AppHeight = AppSkin.ExpandFollower(bdrMain, imgBranding,
                     (wp.showCmd == 3 ? true : false));
                 maximizedTop = borderThickness / 2 - Settings.AppHeight / 2;
-                NativeMethods.GetWindowPlacement(Settings.AppHandle, ref wp);
                 if (wp.showCmd == 3)
                     this.Top = maximizedTop;
                 rect.Top = -100;
@@ -1648,8 +1657,9 @@ namespace AppFollower
         /// <summary>
         /// Pattern shared by the output mode items. bypassReset marks the choice as applied for
         /// ContextMenu_Closed. Nothing is written while updateOk is false or before the monitor
-        /// exists. Otherwise the monitor is stopped, the mode is written with the override bit, the
-        /// button update is queued at Background priority, and the monitor restarts immediately.
+        /// exists. Otherwise the monitor is stopped, the mode is written with the override bit and
+        /// cached, the button update is queued at Background priority, and the monitor restarts
+        /// immediately.
         /// </summary>
         private void Movie_Click(object sender, RoutedEventArgs e)
         {
@@ -1659,6 +1669,7 @@ namespace AppFollower
                 regMonitorMode.Stop();
                 RegistryUtils.WriteInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "ModeStatus",
                     (int)OutputModeValues.MovieMode | GlobalDefinitions.OutputOvrdBit);
+                OutputMode = OutputModeValues.MovieMode;
                 Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
                 {
                     buttonOutput.Mode = (int)OutputModeValues.MovieMode;
@@ -1678,6 +1689,7 @@ namespace AppFollower
                 regMonitorMode.Stop();
                 RegistryUtils.WriteInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "ModeStatus",
                     (int)OutputModeValues.Music | GlobalDefinitions.OutputOvrdBit);
+                OutputMode = OutputModeValues.Music;
                 Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
                 {
                     buttonOutput.Mode = (int)OutputModeValues.Music;
@@ -1697,6 +1709,7 @@ namespace AppFollower
                 regMonitorMode.Stop();
                 RegistryUtils.WriteInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "ModeStatus",
                     (int)OutputModeValues.Voice | GlobalDefinitions.OutputOvrdBit);
+                OutputMode = OutputModeValues.Voice;
                 Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
                 {
                     buttonOutput.Mode = (int)OutputModeValues.Voice;
@@ -1716,6 +1729,7 @@ namespace AppFollower
                 regMonitorMode.Stop();
                 RegistryUtils.WriteInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "ModeStatus",
                     (int)OutputModeValues.Gaming | GlobalDefinitions.OutputOvrdBit);
+                OutputMode = OutputModeValues.Gaming;
                 Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
                 {
                     buttonOutput.Mode = (int)OutputModeValues.Gaming;
@@ -1736,6 +1750,7 @@ namespace AppFollower
                 regMonitorSsp.Stop();
                 RegistryUtils.WriteInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "SspStatus",
                     (int)SspValues.Asr | GlobalDefinitions.OutputOvrdBit);
+                SspMode = SspValues.Asr;
                 Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
                 {
                     buttonSsp.Ssp = (int)SspValues.OnOff;
@@ -1752,6 +1767,7 @@ namespace AppFollower
                 regMonitorSsp.Stop();
                 RegistryUtils.WriteInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "SspStatus",
                     (int)SspValues.OnOff | GlobalDefinitions.OutputOvrdBit);
+                SspMode = SspValues.OnOff;
                 Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
                 {
                     buttonSsp.Ssp = (int)SspValues.OnOff;
@@ -1768,6 +1784,7 @@ namespace AppFollower
                 regMonitorSsp.Stop();
                 RegistryUtils.WriteInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "SspStatus",
                     (int)SspValues.MultiAngle | GlobalDefinitions.OutputOvrdBit);
+                SspMode = SspValues.MultiAngle;
                 Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
                 {
                     buttonSsp.Ssp = (int)SspValues.Hybrid;
@@ -1784,6 +1801,7 @@ namespace AppFollower
                 regMonitorSsp.Stop();
                 RegistryUtils.WriteInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "SspStatus",
                     (int)SspValues.Hybrid | GlobalDefinitions.OutputOvrdBit);
+                SspMode = SspValues.Hybrid;
                 Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
                 {
                     buttonSsp.Ssp = (int)SspValues.Hybrid;
@@ -1800,6 +1818,7 @@ namespace AppFollower
                 regMonitorSsp.Stop();
                 RegistryUtils.WriteInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "SspStatus",
                     (int)SspValues.VoiceRecognition | GlobalDefinitions.OutputOvrdBit);
+                SspMode = SspValues.VoiceRecognition;
                 Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
                 {
                     buttonSsp.Ssp = (int)SspValues.OnOff;
@@ -1816,6 +1835,7 @@ namespace AppFollower
                 regMonitorSsp.Stop();
                 RegistryUtils.WriteInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "SspStatus",
                     (int)SspValues.Bypass | GlobalDefinitions.OutputOvrdBit);
+                SspMode = SspValues.Bypass;
                 Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
                 {
                     buttonSsp.Ssp = (int)SspValues.OnOff;
@@ -1833,15 +1853,16 @@ namespace AppFollower
 
         /// <summary>
         /// Acts only under the IsCallario, IsEvritra and IsTorritix skins. With the one-click
-        /// setting, the open is marked handled and noise reduction is toggled as in NR_LeftClick.
-        /// Otherwise bypassReset is cleared, and the current value of the button's setting is
-        /// saved. Button type 0 maps to IbnrStatus, 1 to ModeStatus and 2 to SspStatus.
+        /// setting, opening the noise-reduction menu is marked handled and toggles noise reduction
+        /// as in NR_LeftClick. Otherwise bypassReset is cleared, and the current value of the
+        /// button's setting is saved. Button type 0 maps to IbnrStatus, 1 to ModeStatus and 2 to SspStatus.
         /// </summary>
         private void ContextMenu_Opened(object sender, RoutedEventArgs e)
         {
             if (SkinSettingsAccess.IsCallario || SkinSettingsAccess.IsEvritra || SkinSettingsAccess.IsTorritix)
             {
-                if (SkinSettingsAccess.GetResource("SettingIbnrOneClick") == "YES")
+                if (SkinSettingsAccess.GetResource("SettingIbnrOneClick") == "YES" &&
+                    ((sender as ContextMenu).PlacementTarget as OverlayButton).ButtonType == 0)
                 {
                     e.Handled = true;
 
@@ -2049,8 +2070,9 @@ namespace AppFollower
                     return;
 
                 // Reached only when no kill request for this follower was pending. UtilStatus is
-                // reset to 0, which also clears a kill request naming another follower.
-                RegistryUtils.WriteInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "UtilStatus", 0);
+                // reset to 0, unless it holds a kill request naming another follower.
+                if (val != (int)UtilValues.KillFollower)
+                    RegistryUtils.WriteInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, "UtilStatus", 0);
 
                 // The skin calls back through these static delegates: the three mode setters and
                 // the animation-completed callback, which sets the expand and contract guards.
