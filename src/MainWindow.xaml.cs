@@ -1551,7 +1551,7 @@ namespace AppFollower
         /// is allowed; after a contract, only expanding. Together with the flags cleared when an
         /// animation starts, this allows one animation at a time.
         /// </summary>
-        private void AutomationCompleted(bool expand)
+        private void AnimationCompleted(bool expand)
         {
             allowExpand = !expand;
             allowContract = expand;
@@ -2079,7 +2079,7 @@ namespace AppFollower
                 FollowerSkin.SkinClass.SetOutputMode = new FollowerSkin.SkinClass.SetOutputModeDelegate(SetOutputMode);
                 FollowerSkin.SkinClass.SetSspMode = new FollowerSkin.SkinClass.SetSspModeDelegate(SetSspMode);
                 FollowerSkin.SkinClass.SetIbnrMode = new FollowerSkin.SkinClass.SetIbnrModeDelegate(SetIbnrMode);
-                FollowerSkin.SkinClass.AnimationCompleted = new FollowerSkin.SkinClass.AnimationCompletedDelegate(AutomationCompleted);
+                FollowerSkin.SkinClass.AnimationCompleted = new FollowerSkin.SkinClass.AnimationCompletedDelegate(AnimationCompleted);
 
                 // The monitors are created after the current dispatcher work has finished. Until
                 // they exist, SetIbnrMode and the menu item handlers write nothing. Each monitor
