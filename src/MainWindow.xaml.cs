@@ -131,7 +131,7 @@ namespace AppFollower
         /// Win-event hook handle set in FollowWindow. It is zero before that, and CloseFollowerApp
         /// unhooks it only when it is non-zero.
         /// </summary>
-        nint hhook = IntPtr.Zero;
+        IntPtr hhook = IntPtr.Zero;
         /// <summary>
         /// Frame height of a standard window: top and bottom resize borders plus the caption, in
         /// device-independent units truncated to int. It is the basis of maximizedTop.
@@ -354,7 +354,6 @@ namespace AppFollower
         /// it is held.
         /// </summary>
         public object exitLock = new Object();
-        int len;
         /// <summary>
         /// fullScreenBusy is set when a location event arrives in presentation mode, and
         /// HasSkypeExited clears it when that mode ends. pquns holds the notification state last
@@ -382,17 +381,16 @@ namespace AppFollower
             }
 
             // Byte size of the native placement structure.
-            len = Marshal.SizeOf(wp);
-            wp.length = len;
+            wp.length = Marshal.SizeOf(wp);
             this.Height = System.Convert.ToDouble(SkinSettingsAccess.GetResource("IntAppHeightMin"));
             this.Width = System.Convert.ToDouble(SkinSettingsAccess.GetResource("IntAppWidthMin"));
 
             // -20 is GWL_EXSTYLE and 0x80 is WS_EX_TOOLWINDOW. Adding that style keeps the overlay
             // out of the Alt+Tab switcher as well as the taskbar.
-            nint windowPtr = new System.Windows.Interop.WindowInteropHelper(Application.Current.MainWindow).Handle;
-            int extendedStyle = (int)NativeMethods.GetWindowLong(windowPtr, (-20));
+            IntPtr windowPtr = new System.Windows.Interop.WindowInteropHelper(Application.Current.MainWindow).Handle;
+            int extendedStyle = NativeMethods.GetWindowLong(windowPtr, -20);
             extendedStyle = extendedStyle | 0x80;
-            NativeMethods.SetWindowLong(windowPtr, (-20), (IntPtr)extendedStyle);
+            NativeMethods.SetWindowLong(windowPtr, -20, (IntPtr)extendedStyle);
 
             if (Settings.AppProcess != null)
             {
@@ -632,7 +630,7 @@ namespace AppFollower
                         // taken to be the followed window coming to the front. The overlay is
                         // raised above it and then left non-topmost unless the followed window is
                         // maximized.
-                        nint hWnd = NativeMethods.GetForegroundWindow();
+                        IntPtr hWnd = NativeMethods.GetForegroundWindow();
                         NativeMethods.GetWindowRect(hWnd, ref localrect);
                         if (localrect.Top == rect.Top && localrect.Left == rect.Left)
                         {
@@ -1442,7 +1440,7 @@ namespace AppFollower
                     // otherwise it is ThisCallOn combined with AlwaysOn. click is true, so
                     // bypassReset stays set and ContextMenu_Closed does not write the old value
                     // back.
-                    if(((int)IbnrMode & (int)IbnrValues.AlwaysOn) == (int)IbnrValues.AlwaysOn)
+                    if((ibnrMode & (int)IbnrValues.AlwaysOn) == (int)IbnrValues.AlwaysOn)
                         SetIbnrMode(IbnrValues.ThisCallOff, true);
                     else
                         SetIbnrMode(IbnrValues.ThisCallOn | IbnrValues.AlwaysOn, true);
@@ -1580,8 +1578,7 @@ namespace AppFollower
 
                 allowContract = false;
 
-                Settings.AppHeight = AppSkin.ContractFollower(bdrMain, imgBranding,
-                    (wp.showCmd == 3 ? true : false));
+                Settings.AppHeight = AppSkin.ContractFollower(bdrMain, imgBranding, wp.showCmd == 3);
                 maximizedTop = borderThickness / 2 - Settings.AppHeight / 2;
                 if (wp.showCmd == 3)
                     this.Top = maximizedTop;
@@ -1634,8 +1631,7 @@ namespace AppFollower
                 }
                 allowExpand = false;
                 NativeMethods.GetWindowPlacement(Settings.AppHandle, ref wp);
-                Settings.AppHeight = AppSkin.ExpandFollower(bdrMain, imgBranding,
-                    (wp.showCmd == 3 ? true : false));
+                Settings.AppHeight = AppSkin.ExpandFollower(bdrMain, imgBranding, wp.showCmd == 3);
                 maximizedTop = borderThickness / 2 - Settings.AppHeight / 2;
                 if (wp.showCmd == 3)
                     this.Top = maximizedTop;
@@ -1866,7 +1862,7 @@ namespace AppFollower
                 {
                     e.Handled = true;
 
-                    if (((int)IbnrMode & (int)IbnrValues.AlwaysOn) == (int)IbnrValues.AlwaysOn)
+                    if ((ibnrMode & (int)IbnrValues.AlwaysOn) == (int)IbnrValues.AlwaysOn)
                         SetIbnrMode(IbnrValues.ThisCallOff, true);
                     else
                         SetIbnrMode(IbnrValues.ThisCallOn | IbnrValues.AlwaysOn, true);
@@ -1881,15 +1877,15 @@ namespace AppFollower
                     {
                         case 0:
                             buttonType = "IbnrStatus";
-                            buttonValue = (int)(IbnrMode);
+                            buttonValue = ibnrMode;
                             break;
                         case 1:
                             buttonType = "ModeStatus";
-                            buttonValue = (int)(OutputMode);
+                            buttonValue = outputMode;
                             break;
                         case 2:
                             buttonType = "SspStatus";
-                            buttonValue = (int)(SspMode);
+                            buttonValue = sspMode;
                             break;
                     }
                 }
@@ -1940,8 +1936,7 @@ namespace AppFollower
             try
             {
                 string culture = CultureInfo.CurrentUICulture.Name;
-                string[] sa = Environment.GetCommandLineArgs();
-                foreach (string s in sa)
+                foreach (string s in Environment.GetCommandLineArgs())
                 {
                     // The prefixes are matched with StartsWith, and the value is the remainder.
                     // "/AppName:Foo" gives "Foo" (9 characters skipped), "/Language:de-DE" gives
