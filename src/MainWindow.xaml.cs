@@ -87,12 +87,12 @@ namespace AppFollower
 
         /// <summary>
         /// Exit-check timer intervals in milliseconds: appClosedSpan for HasProcessExited,
-        /// skypeClosedSpan for HasLyncExited and HasSkypeExited, sFpClosedSpan for
+        /// skypeClosedSpan for HasLyncExited and HasSkypeExited, skypeHostClosedSpan for
         /// HasSkypeHostExited.
         /// </summary>
         const int appClosedSpan = 250;
         const int skypeClosedSpan = 300;
-        const int sFpClosedSpan = 400;
+        const int skypeHostClosedSpan = 400;
 
         SkinClass AppSkin;
         /// <summary>
@@ -510,7 +510,7 @@ namespace AppFollower
                 }
                 else if (Settings.Follower == AppSettings.FollowerApp.SkypeHost)
                 {
-                    appClosedTimer = new System.Timers.Timer(sFpClosedSpan);
+                    appClosedTimer = new System.Timers.Timer(skypeHostClosedSpan);
                     appClosedTimer.Elapsed += HasSkypeHostExited;
                     FlowLog.Log("Flow.FormMain.FollowWindow", Severity.Info, "Skype timer started");
                 }
@@ -810,7 +810,7 @@ namespace AppFollower
 
                 if (skypeWin != null)
                 {
-                    AutomationElement skypeName = skypeWin.FindFirst(TreeScope.Subtree,
+                    AutomationElement skypeAvatar = skypeWin.FindFirst(TreeScope.Subtree,
                                                                 new AndCondition(
                                                                 new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Text),
                                                                 new PropertyCondition(AutomationElement.AutomationIdProperty, "AvatarInCall")
@@ -828,7 +828,7 @@ namespace AppFollower
                                                                 new PropertyCondition(AutomationElement.AutomationIdProperty, "RecentsEndCallButton")
                                                                 ));
 
-                    if ((skypeName != null) || (skypeMuteText != null) || (skypeEndBut != null))
+                    if ((skypeAvatar != null) || (skypeMuteText != null) || (skypeEndBut != null))
                     {
                         Monitor.Exit(callbackLock);
                         return;
@@ -893,21 +893,21 @@ namespace AppFollower
                 // live conversation window under a top-level conversation form. FindWindowEx
                 // returns the first match only, so each level checks a single window of that
                 // class. A hit resets skypeRetry.
-                IntPtr fpHandle = NativeMethods.FindWindowEx(IntPtr.Zero, IntPtr.Zero, "tSkMainForm", null);
+                IntPtr mainFormHandle = NativeMethods.FindWindowEx(IntPtr.Zero, IntPtr.Zero, "tSkMainForm", null);
 
-                if (!fpHandle.Equals(IntPtr.Zero))
+                if (!mainFormHandle.Equals(IntPtr.Zero))
                 {
-                    IntPtr fpHandle2 = NativeMethods.FindWindowEx(fpHandle, IntPtr.Zero, "TConversationForm", null);
+                    IntPtr mainConversationHandle = NativeMethods.FindWindowEx(mainFormHandle, IntPtr.Zero, "TConversationForm", null);
 
-                    if (!fpHandle2.Equals(IntPtr.Zero))
+                    if (!mainConversationHandle.Equals(IntPtr.Zero))
                     {
-                        IntPtr fpHandle3 = NativeMethods.FindWindowEx(fpHandle2, IntPtr.Zero, "TLiveConversationPanel", null);
+                        IntPtr mainLivePanelHandle = NativeMethods.FindWindowEx(mainConversationHandle, IntPtr.Zero, "TLiveConversationPanel", null);
 
-                        if (!fpHandle3.Equals(IntPtr.Zero))
+                        if (!mainLivePanelHandle.Equals(IntPtr.Zero))
                         {
-                            IntPtr lastFpChildHandle = NativeMethods.FindWindowEx(fpHandle3, IntPtr.Zero, null, null);
+                            IntPtr livePanelChildHandle = NativeMethods.FindWindowEx(mainLivePanelHandle, IntPtr.Zero, null, null);
 
-                            if (lastFpChildHandle != IntPtr.Zero)
+                            if (livePanelChildHandle != IntPtr.Zero)
                             {
                                 Monitor.Exit(callbackLock);
                                 skypeRetry = 0;
@@ -917,16 +917,16 @@ namespace AppFollower
                     }
                 }
 
-                IntPtr handle = NativeMethods.FindWindowEx(IntPtr.Zero, IntPtr.Zero, "TConversationForm", null);
+                IntPtr conversationFormHandle = NativeMethods.FindWindowEx(IntPtr.Zero, IntPtr.Zero, "TConversationForm", null);
 
-                if (!handle.Equals(IntPtr.Zero))
+                if (!conversationFormHandle.Equals(IntPtr.Zero))
                 {
-                    IntPtr handle1 = NativeMethods.FindWindowEx(handle, IntPtr.Zero, "TLiveConversationPanel", null);
+                    IntPtr livePanelHandle = NativeMethods.FindWindowEx(conversationFormHandle, IntPtr.Zero, "TLiveConversationPanel", null);
 
-                    if (!handle1.Equals(IntPtr.Zero))
+                    if (!livePanelHandle.Equals(IntPtr.Zero))
                     {
-                        IntPtr handle2 = NativeMethods.FindWindowEx(handle1, IntPtr.Zero, "TLiveConversation", null);
-                        if (handle2 != IntPtr.Zero)
+                        IntPtr liveConversationHandle = NativeMethods.FindWindowEx(livePanelHandle, IntPtr.Zero, "TLiveConversation", null);
+                        if (liveConversationHandle != IntPtr.Zero)
                         {
                             Monitor.Exit(callbackLock);
                             skypeRetry = 0;
@@ -970,17 +970,17 @@ namespace AppFollower
                 if (NativeMethods.IsWindow(Settings.AppHandle))
                 {
                     var root = AutomationElement.FromHandle(Settings.AppHandle);
-                    var firstClass = root.FindFirst(TreeScope.Descendants,
+                    var scrollViewer = root.FindFirst(TreeScope.Descendants,
                         new AndCondition(new PropertyCondition(AutomationElement.ProcessIdProperty, Settings.processId),
                         new PropertyCondition(AutomationElement.ClassNameProperty, "NetUIScrollViewer")
                         ));
-                    if (firstClass != null)
+                    if (scrollViewer != null)
                     {
-                        var desc = firstClass.FindFirst(TreeScope.Subtree,
+                        var lyncElement = scrollViewer.FindFirst(TreeScope.Subtree,
                         new AndCondition(new PropertyCondition(AutomationElement.ProcessIdProperty, Settings.processId),
                         new PropertyCondition(AutomationElement.ClassNameProperty, "NetUINUILyncElement")
                         ));
-                        if (desc != null)
+                        if (lyncElement != null)
                         {
                             Monitor.Exit(callbackLock);
                             return;
@@ -1842,10 +1842,10 @@ namespace AppFollower
 
         /// <summary>
         /// Snapshot taken by ContextMenu_Opened and written back by ContextMenu_Closed when no item
-        /// was applied. buttonType doubles as the registry value name.
+        /// was applied. buttonValueName is the registry value name of the button's setting.
         /// </summary>
         int buttonValue = -1;
-        string buttonType = string.Empty;
+        string buttonValueName = string.Empty;
 
         /// <summary>
         /// Acts only under the IsCallario, IsEvritra and IsTorritix skins. With the one-click
@@ -1876,15 +1876,15 @@ namespace AppFollower
                     switch (button.ButtonType)
                     {
                         case 0:
-                            buttonType = "IbnrStatus";
+                            buttonValueName = "IbnrStatus";
                             buttonValue = ibnrMode;
                             break;
                         case 1:
-                            buttonType = "ModeStatus";
+                            buttonValueName = "ModeStatus";
                             buttonValue = outputMode;
                             break;
                         case 2:
-                            buttonType = "SspStatus";
+                            buttonValueName = "SspStatus";
                             buttonValue = sspMode;
                             break;
                     }
@@ -1903,7 +1903,7 @@ namespace AppFollower
             {
                 if (!bypassReset)
                 {
-                    switch (buttonType)
+                    switch (buttonValueName)
                     {
                         case "IbnrStatus":
                             IbnrMode = (IbnrValues)buttonValue;
@@ -1915,7 +1915,7 @@ namespace AppFollower
                             SspMode = (SspValues)buttonValue;
                             break;
                     }
-                    RegistryUtils.WriteInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, buttonType,
+                    RegistryUtils.WriteInt32(RegistryHive.LocalMachine, GlobalDefinitions.AppSyncKey, buttonValueName,
                         buttonValue | GlobalDefinitions.OutputOvrdBit);
                 }
             }
